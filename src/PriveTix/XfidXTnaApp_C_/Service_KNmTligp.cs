@@ -27,6 +27,7 @@ namespace KNmTligpBD.ServiceReference {
         object AS_DataRequest(string ProviderName, object[] Data);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmTligpWCF/AS_GetProviderNames", ReplyAction="http://kactus/IKNmTligpWCF/AS_GetProviderNamesResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
         object AS_GetProviderNames();
         
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmTligpWCF/AS_GetParams", ReplyAction="http://kactus/IKNmTligpWCF/AS_GetParamsResponse")]
