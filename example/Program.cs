@@ -21,7 +21,7 @@ class Program
         int errorCount;
         object owner = null;
         object result = server.AS_ApplyUpdates("clientes", new object[] { new object[] { 1, "Ana" }, new object[] { 2, "Luis" } }, -1, out errorCount, ref owner);
-        Console.WriteLine("AS_ApplyUpdates: " + errorCount + " errores " + Show(result));
+        Console.WriteLine("AS_ApplyUpdates: ErrorCount " + errorCount + ", " + (result is DBNull ? "DBNull" : Show(result)));
         Console.WriteLine("AS_GetProviderNames: " + Show(server.AS_GetProviderNames()));
         int recsOut;
         object parameters = DBNull.Value;
