@@ -55,13 +55,13 @@ public class KNmTligpTests : IClassFixture<StandIn>
         this.server = server;
     }
 
-    static KNmTligp Connect(string port, string password = "clave")
+    static KNmTligp Connect(string port)
     {
         KNmTligp client = new KNmTligp();
         client.Set_Appserver("localhost", port);
         object data;
         string error;
-        Assert.Equal(0, client.ProgramLogin(new object[] { "admin", password }, out data, out error));
+        Assert.Equal(0, client.ProgramLogin(new object[] { "admin", "clave" }, out data, out error));
         return client;
     }
 
