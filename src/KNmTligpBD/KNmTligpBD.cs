@@ -8,7 +8,7 @@ namespace KNmTligpBD
     [ComVisible(true)]
     public interface IComBridge
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
@@ -28,8 +28,8 @@ namespace KNmTligpBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
         string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         #region "MIDAS"
@@ -501,18 +501,18 @@ namespace KNmTligpBD
 
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmTligpWCF>(valueA, valueB).Channel;
+            g_host = host;
+            g_port = port;
+            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmTligpWCF>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
