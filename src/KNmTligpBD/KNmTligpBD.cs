@@ -82,7 +82,7 @@ namespace KNmTligpBD
                 Params = "";
             }
             object[] xOParams;
-            if ((Params is object[]) && !(Params is DBNull))
+            if (Params is object[])
             {
                 xOParams = (object[])Params;
             }
@@ -262,10 +262,8 @@ namespace KNmTligpBD
             try
             {
                 g_data_in = p_data_in;
-                object[] p_Data = (object[])p_data_in;
-
                 object[] xP_data_out;
-                int x_result = com.ProgramLogin(p_Data, out xP_data_out, out p_txtError);
+                int x_result = com.ProgramLogin((object[])p_data_in, out xP_data_out, out p_txtError);
                 p_data_out = xP_data_out;
 
                 return x_result;
@@ -334,8 +332,7 @@ namespace KNmTligpBD
         {
             try
             {
-                DateTime pData = com.BuscarFechaServidor();
-                return pData;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException ex)
             {
@@ -384,9 +381,8 @@ namespace KNmTligpBD
         {
             try
             {
-                object[] xArrPrograma = (object[])pArrPrograma;
                 object[] xpDataOUT;
-                com.BuscarPathProgramaArreglo(xArrPrograma, pStParams, pStTipUsua, pStCodUsua, out xpDataOUT);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out xpDataOUT);
                 pDataOUT = xpDataOUT;
             }
             catch (FaultException ex)
@@ -411,10 +407,7 @@ namespace KNmTligpBD
         {
             try
             {
-                object[] xpData = (object[])pDataIN;
-                int x_result = com.GenerarRMT(xpData);
-                return x_result;
-
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -438,8 +431,7 @@ namespace KNmTligpBD
         {
             try
             {
-                object[] pData = (object[])pDataIN;
-                com.AsignaEmpresa(pData);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -463,9 +455,8 @@ namespace KNmTligpBD
         {
             try
             {
-                object[] pData = (object[])pDataIN;
-                object[] pDataOut = null;
-                int x_result = com.EjecutarSQL(pData, out pDataOut, out pStError);
+                object[] pDataOut;
+                int x_result = com.EjecutarSQL((object[])pDataIN, out pDataOut, out pStError);
                 pDataOUT = pDataOut;
                 return x_result;
             }
@@ -476,20 +467,16 @@ namespace KNmTligpBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                object[] pData = (object[])pDataIN;
-
-                object[] pDataOut = null;
-                int x_result = com.EjecutarSQL(pData, out pDataOut, out pStError);
+                object[] pDataOut;
+                int x_result = com.EjecutarSQL((object[])pDataIN, out pDataOut, out pStError);
                 pDataOUT = pDataOut;
                 return x_result;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                object[] pData = (object[])pDataIN;
-
-                object[] pDataOut = null;
-                int x_result = com.EjecutarSQL(pData, out pDataOut, out pStError);
+                object[] pDataOut;
+                int x_result = com.EjecutarSQL((object[])pDataIN, out pDataOut, out pStError);
                 pDataOUT = pDataOut;
                 return x_result;
             }
